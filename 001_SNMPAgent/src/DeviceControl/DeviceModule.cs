@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using SNMPAgent.Auth;
 using SNMPAgent.NetworkScan;
 using Newtonsoft.Json;
-using AppServerBase.Loggers;
 using SNMPAgent.Utils;
 using AppServerBase.Utils;
 using System.Linq;

@@ -254,6 +254,18 @@ namespace SNMPAgent.DeviceControl
         }
 
         /// <summary>
+        /// A printer found by a scan joins the set unapproved; a known serial changes nothing.
+        /// </summary>
+        public static bool AddFoundDevice(SNMPDevice device)
+        {
+            if (!Devices.TryAdd(device.Serial, device))
+                return false;
+            device.StartTestProcess();
+            SaveDevice(device);
+            return true;
+        }
+
+        /// <summary>
         /// Returns false for an unknown serial and changes nothing.
         /// </summary>
         public static bool SetDeviceApproval(string serial, bool approval)

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using AppServerBase.Utils;
 using System.ComponentModel.DataAnnotations;
 using static AppServerBase.Utils.ServerLog;
-using SNMPAgent.Util;
 using SNMPAgent.DeviceControl;
 using static AppServerBase.Utils.DataTableEx;
 
