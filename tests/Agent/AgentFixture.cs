@@ -28,6 +28,24 @@ namespace Tests.Agent
                 File.Copy(file, Path.Combine(Dir, "cfg", Path.GetFileName(file)), true);
             File.Delete(Path.Combine(Dir, "snmpagent.db"));
             SNMPAgent.Program.Init();
+            // Yesterday's reading of the first printer's page counter, which printed_today counts from.
+            new SNMPAgent.SQLiteAPI().InsertQuery("INSERT INTO value_statistics (serial, prop_name, value, created) " +
+                "VALUES ('" + Serial2 + "', 'printed_count', '15000', datetime('now', '-1 day'))");
+        }
+
+        public const string Serial2 = "PHBQA00001", Serial3 = "VCF9B00002";
+
+        /// <summary>The device with this serial in device/deviceList, or null.</summary>
+        public static JObject Device(string token, string serial) =>
+            new SNMPAgent.DeviceControl.DeviceModule().GetDeviceList(token)["devices"]?
+                .FirstOrDefault(d => (string)d["serial"] == serial) as JObject;
+
+        /// <summary>The printer at 127.0.0.2, added by hand and approved.</summary>
+        public static JObject EnsurePrinter2(string token)
+        {
+            new SNMPAgent.DeviceControl.DeviceModule().AddDevice(token, 1, "127.0.0.2", "", "", "public");
+            new SNMPAgent.NetworkScan.ScanModule().ApproveDevice(token, Serial2, true);
+            return Device(token, Serial2);
         }
 
         public static void Run(string file, params string[] args)

@@ -207,7 +207,7 @@ namespace SNMPAgent.DeviceControl
                 var dbDevice = DevEntity.Devices.Where(d => d.Serial == device.Serial).FirstOrDefault();
                 if (dbDevice == null)
                 {
-                    dbDevice = new Device() { Created = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") };
+                    dbDevice = new Device() { Serial = device.Serial, Created = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") };
                     DevEntity.Devices.Add(dbDevice);
                 }
                 dbDevice.Serial = device.Serial;

@@ -139,8 +139,8 @@ namespace SNMPAgent.DeviceControl
         }
 
         /// <summary>
-        /// An unknown group leaves the current one in place. The watchdog keeps the period it was
-        /// built with.
+        /// An unknown group leaves the current one in place. The watchdog takes the group's log
+        /// period.
         /// </summary>
         public void SetGroup(string group)
         {
@@ -149,6 +149,7 @@ namespace SNMPAgent.DeviceControl
             if (newGroup == null)
                 return;
             configGroup = newGroup;
+            WatchDog?.Update(configGroup.LogPeriod, configGroup.LogUnits);
         }
 
         /// <summary>

@@ -56,8 +56,9 @@ namespace SNMPAgent.DeviceControl
             using (var context = new DeviceEntityModel())
             {
                 // Deletes only the stored rows whose serial and property name are still in the
-                // cache. Rows for anything no longer cached stay in the table.
-                context.DeviceValues.RemoveRange(context.DeviceValues.Where(v => CheckForValue(v)));
+                // cache. Rows for anything no longer cached stay in the table. The match runs on the
+                // loaded rows, since the query cannot translate CheckForValue.
+                context.DeviceValues.RemoveRange(context.DeviceValues.AsEnumerable().Where(v => CheckForValue(v)));
                 context.SaveChanges();
                 try
                 {

@@ -59,9 +59,8 @@ namespace SNMPAgent.DeviceControl
             // existing timer keeps its old period.
             if (period == 0)
                 return;
-            // The cast applies before multiplying, so fractional seconds are dropped: 2.5 × 1
-            // becomes 2000 ms.
-            PeriodTime = (int)period * 1000;
+            // Fractional seconds are kept: 2.5 × 1 becomes 2500 ms.
+            PeriodTime = (int)(period * 1000);
             checkTimer?.Dispose();
             checkTimer = new Timer(CheckFired);
             checkTimer.Change(PeriodTime, PeriodTime);

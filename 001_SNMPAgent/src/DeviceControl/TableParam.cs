@@ -203,9 +203,8 @@ namespace SNMPAgent.DeviceControl
 
         protected List<SNMPValue> GetVariables(string OID, IEnumerable<SNMPValue> varList)
         {            
-            // The OIDs are sorted as text, so index 10 sorts before index 2 once a table has ten
-            // or more rows.
-            return varList.Where(vr => vr.OID.Contains(OID)).OrderBy(vr => vr.OID).ToList();
+            // The OIDs are sorted arc by arc as numbers, so index 2 sorts before index 10.
+            return varList.Where(vr => vr.OID.Contains(OID)).OrderBy(vr => string.Concat(vr.OID.Split('.').Select(arc => arc.PadLeft(10, '0')))).ToList();
         }
     }
 }

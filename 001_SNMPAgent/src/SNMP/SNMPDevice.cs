@@ -81,11 +81,10 @@ namespace SNMPAgent.SNMP
         {
             get
             {
-                // noToner is set by ErrorProcess but is not part of this check, so a device
-                // reporting only that flag has no error here.
                 return DeviceErrors.lowPaper    ||
                     DeviceErrors.noPaper        ||
                     DeviceErrors.lowToner       ||
+                    DeviceErrors.noToner        ||
                     DeviceErrors.doorOpen       ||
                     DeviceErrors.jammed         ||
                     DeviceErrors.offline        ||
@@ -545,8 +544,8 @@ namespace SNMPAgent.SNMP
 
         private string GetNumereticParam(string value)
         {
-            // Takes the first run of decimal digits and returns "0" when there is none.
-            var values = ListMatches("[0-9]+", value);
+            // Takes the first run of hex digits and returns "0" when there is none.
+            var values = ListMatches("[0-9A-Fa-f]+", value);
             if (values==null || values.Count==0)
             {
                 return "0";
@@ -558,8 +557,7 @@ namespace SNMPAgent.SNMP
         private string ErrorProcess(object sender, string value, int maxValue)
         {
             var divce = GetNumereticParam(value);
-            // The digits are read as hex, although the match above only allows 0-9. The result is
-            // written out as a binary string.
+            // The hex digits are written out as a binary string.
             var status = Convert.ToString(int.Parse(divce, System.Globalization.NumberStyles.HexNumber), 2);
 
             // Up to 8 bits is treated as one byte: it is left-padded to 8, then right-padded to
