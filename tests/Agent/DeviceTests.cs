@@ -149,5 +149,27 @@ namespace Tests.Agent
             Assert.Equal(0, (int)replacement["slot"]);
             Assert.Equal(DateTime.UtcNow.Date, ((DateTime)replacement["date"]).Date);
         }
+    
+        [Fact]
+        public void CachedValuesAndStatisticsReachTheDatabaseAndARestart()
+        {
+            EnsurePrinter2(token);
+            var db = new SNMPAgent.SQLiteAPI();
+            string Stored() => db.Query("SELECT value FROM `values` WHERE serial = '" + Serial2 + "' AND prop_name = 'printed_count'")
+                .Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]).FirstOrDefault();
+            // The value cache is written every two minutes, the statistics a minute earlier.
+            WaitFor(() => Stored() != null, 200);
+            Assert.NotEmpty(db.Query("SELECT * FROM value_statistics WHERE serial = '" + Serial2 + "' AND prop_name = 'toners'").Rows);
+
+            // A new counter on the printer: the restarted service shows the stored one until it polls.
+            SnmpSet("127.0.0.2", Counter, "i", (int.Parse(Stored()) + 500).ToString());
+            var stored = Stored();
+            var restarted = Restart(8085);
+            JToken Restarted() => Call(restarted, "SNMPAgent.DeviceControl.DeviceModule", "GetDeviceList", token)["devices"]
+                .First(d => (string)d["serial"] == Serial2);
+            WaitFor(() => Restarted()["printed_count"] != null, 5);
+            Assert.Equal(stored, (string)Restarted()["printed_count"]);
+            Assert.NotNull(Restarted()["toners"]);
+        }
     }
 }
