@@ -127,14 +127,14 @@ namespace Tests.Agent
         public void EditDeviceKeepsLocationAndGroupAfterRestart()
         {
             EnsurePrinter2(token);
-            Assert.Equal("OK", (string)devices.EditDevice(token, Serial2, "Floor 3", "usual")["SymbCode"]);
+            Assert.Equal("OK", (string)devices.EditDevice(token, Serial2, "Floor 3", "office")["SymbCode"]);
             Assert.Equal("Floor 3", (string)Device(token, Serial2)["location"]);
             Assert.Throws<ServerException>(() => devices.EditDevice(token, "NO-SUCH-SERIAL", "x", null));
             var restarted = Restart(8084);
             var list = Call(restarted, "SNMPAgent.DeviceControl.DeviceModule", "GetDeviceList", token);
             var device = list["devices"].First(d => (string)d["serial"] == Serial2);
             Assert.Equal("Floor 3", (string)device["location"]);
-            Assert.Equal("usual", (string)device["group"]);
+            Assert.Equal("office", (string)device["group"]);
         }
 
         [Fact]

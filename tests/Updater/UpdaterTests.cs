@@ -37,7 +37,7 @@ namespace Tests.Updater
             // Product 3 is already at the server's version; product 1 is the updater itself.
             var config = new JObject
             {
-                ["update_time"] = DateTime.Now.AddSeconds(4).ToString("s"),
+                ["update_time"] = DateTime.Now.AddSeconds(8).ToString("s"),
                 ["apps"] = JArray.FromObject(new[] { new { id = 2, version = "1.0" }, new { id = 3, version = "3.0" }, new { id = 1, version = "1.0" } })
             };
             File.WriteAllText(Path.Combine(UpdaterDir, "Config.json"), config.ToString());
@@ -156,7 +156,7 @@ namespace Tests.Updater
             UpdateRun.CopyDir(TestPaths.BuildOf("002_UpdaterBRARITIA"), dir);
             File.WriteAllText(Path.Combine(dir, "Config.json"), new JObject
             {
-                ["update_time"] = DateTime.Now.AddSeconds(2).ToString("s"),
+                ["update_time"] = DateTime.Now.AddSeconds(5).ToString("s"),
                 ["apps"] = JArray.FromObject(new[] { new { id = 99, version = "1.0" }, new { id = 2, version = "1.0" } })
             }.ToString());
             using var updater = TestPaths.StartDotnet("UpdaterBRARITIA.dll", dir);
