@@ -314,7 +314,8 @@ namespace UpdaterBRARITIA
                         ClassLog.Log(directory.FullName + "/" + appManifest.bin);
                         Process proc = Process.Start(new ProcessStartInfo()
                         {
-                            FileName = directory.FullName + "/" + appManifest.bin,                            
+                            FileName = directory.FullName + "/" + appManifest.bin,
+                            WorkingDirectory = directory.FullName
                         });
                         Process.GetCurrentProcess().WaitForExit(10000);
                         ClassLog.Log(string.Format("Process started ID = {0}.", proc.Id));
@@ -406,8 +407,9 @@ namespace UpdaterBRARITIA
                     }
                     catch (IOException e)
                     {
-                        //переименовываем наш файл       
-                        File.Move(filePath, renameFile);
+                        //переименовываем наш файл (прежний "_" файл уже не занят) и возвращаем его копию, чтобы новый файл сохранил права
+                        File.Move(filePath, renameFile, true);
+                        File.Copy(renameFile, filePath);
 
                     }
                 }
@@ -436,9 +438,6 @@ namespace UpdaterBRARITIA
                 }
 
             }
-            if (directory.GetDirectories().Count() == 0)
-                return;
-
             foreach (DirectoryInfo dir in pathDownloadFilesDir.GetDirectories())
             {
                 // проверяем mainProg и если обработка главного файла убираем папку updates
@@ -446,7 +445,7 @@ namespace UpdaterBRARITIA
                     continue;
 
                 string newPath = path + "/" + dir.Name;
-                DirectoryInfo pathDir2 = new DirectoryInfo(directory + "/" + dir.Name);
+                DirectoryInfo pathDir2 = Directory.CreateDirectory(directory + "/" + dir.Name);
 
                 UpdateFiles(appProd, pathDir2, dir.FullName, newPath, false);
 

@@ -47,18 +47,21 @@ namespace Tests.Updater
             File.Delete(Path.Combine(newUpdater, "Config.json"));
             File.WriteAllText(Path.Combine(newUpdater, "release-notes.txt"), "1.1");
             Pack(newUpdater, Path.Combine(releases, "1", "1.1"), "updater.zip");
+            File.WriteAllText(Path.Combine(UpdaterDir, "_UpdaterBRARITIA"), "left by an earlier self-update");
 
             var newDemo = Path.Combine(temp, "new-demo");
             Directory.CreateDirectory(newDemo);
             WriteScript(Path.Combine(newDemo, "demo"), "new");
             File.WriteAllText(Path.Combine(newDemo, "settings.ini"), "shipped");
+            Directory.CreateDirectory(Path.Combine(newDemo, "lib"));
+            File.WriteAllText(Path.Combine(newDemo, "lib", "helper.txt"), "2.0");
             Pack(newDemo, Path.Combine(releases, "2", "2.0"), "demo.zip");
             Pack(newDemo, Path.Combine(releases, "3", "3.0"), "same.zip");
 
             server = TestPaths.StartDotnet(Path.Combine(TestPaths.BuildOf("stubs/UpdateServer"), "UpdateServer.dll"), temp, releases);
             OldDemo = Process.Start(new ProcessStartInfo(Path.Combine(DemoDir, "demo")) { WorkingDirectory = DemoDir });
             Thread.Sleep(1500);
-            using var updater = TestPaths.StartDotnet("UpdaterBRARITIA.dll", UpdaterDir);
+            using var updater = Process.Start(new ProcessStartInfo(Path.Combine(UpdaterDir, "UpdaterBRARITIA")) { WorkingDirectory = UpdaterDir });
             // The updater ends its own process once it has started its new copy.
             if (!updater.WaitForExit(90000))
                 updater.Kill();
@@ -82,7 +85,7 @@ namespace Tests.Updater
 
         static void WriteScript(string path, string version)
         {
-            File.WriteAllText(path, $"#!/bin/sh\necho {version} > \"$(dirname \"$0\")/started.txt\"\nwhile true; do sleep 1; done\n");
+            File.WriteAllText(path, $"#!/bin/sh\necho {version} > started.txt\nwhile true; do sleep 1; done\n");
             File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
         }
 
@@ -137,6 +140,7 @@ namespace Tests.Updater
             Assert.Equal("new", File.ReadAllText(Path.Combine(run.DemoDir, "started.txt")).Trim());
             Assert.Contains("echo new", File.ReadAllText(Path.Combine(run.DemoDir, "demo")));
             Assert.Equal("local", File.ReadAllText(Path.Combine(run.DemoDir, "settings.ini")));
+            Assert.Equal("2.0", File.ReadAllText(Path.Combine(run.DemoDir, "lib", "helper.txt")));
             Assert.Equal("2.0", Config()["apps"].First(a => (int)a["id"] == 2)["version"]);
             Assert.Equal("3.0", Config()["apps"].First(a => (int)a["id"] == 3)["version"]);
         }
@@ -147,6 +151,7 @@ namespace Tests.Updater
             Assert.Equal("1.1", File.ReadAllText(Path.Combine(run.UpdaterDir, "release-notes.txt")));
             Assert.Equal("1.1", Config()["apps"].First(a => (int)a["id"] == 1)["version"]);
             Assert.Single(UpdateRun.RunningUnder("UpdaterBRARITIA", run.UpdaterDir));
+            Assert.True(File.GetUnixFileMode(Path.Combine(run.UpdaterDir, "UpdaterBRARITIA")).HasFlag(UnixFileMode.UserExecute));
         }
 
         [Fact]
