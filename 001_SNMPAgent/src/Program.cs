@@ -70,7 +70,9 @@ namespace SNMPAgent
                                           eventArgs.Cancel = true;
                                           resetEvent.Set();
                                       };
-            resetEvent.WaitOne();
+            // On Windows the service runner returns once the service has stopped.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                resetEvent.WaitOne();
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace UpdaterBRARITIA
         public static void Log(string message)
         {
             var logDirectory = LogDirrectory;
-            var logger = new LoggerConfiguration()
+            using var logger = new LoggerConfiguration()
                 .WriteTo.RollingFile(
                     logDirectory + "t_log_{Date}.txt",
                     Serilog.Events.LogEventLevel.Verbose,
@@ -54,7 +54,7 @@ namespace UpdaterBRARITIA
         public static void LogDebug(string message)
         {
             string logDirrectory = LogDirrectory+"/log/";
-            var logger = new LoggerConfiguration()
+            using var logger = new LoggerConfiguration()
                 .WriteTo.RollingFile(
                     logDirrectory + "d_log_{Date}.txt",
                     Serilog.Events.LogEventLevel.Verbose,

@@ -105,7 +105,7 @@ namespace UpdaterBRARITIA
                     Directory.CreateDirectory(pathVersion);
                 }
                 
-                if (Directory.Exists(pathApp))
+                if (File.Exists(pathApp))
                 {
                       File.Delete(pathApp);
                 }

@@ -65,7 +65,9 @@ namespace UpdaterBRARITIA
                                           eventArgs.Cancel = true;
                                           resetEvent.Set();
                                       };
-            resetEvent.WaitOne();
+            // On Windows the service runner returns once the service has stopped.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                resetEvent.WaitOne();
             
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the PeterKottas.DotNetCore.WindowsService library, which no registry here serves.
 // Only the members that the two Program files call. It does not install a Windows service:
-// Run builds the service through the factory and starts it in the console.
+// Run builds the service through the factory, starts it in the console and returns once it has
+// stopped (Ctrl+C, or the service's own controller).
 using PeterKottas.DotNetCore.WindowsService.Interfaces;
 using System;
 using System.Collections.Generic;
@@ -28,6 +29,7 @@ namespace PeterKottas.DotNetCore.WindowsService
         internal Action<T> Stopped;
         internal Action<Exception> Errored;
         internal T Service;
+        internal System.Threading.ManualResetEvent Ended = new System.Threading.ManualResetEvent(false);
 
         public void ServiceFactory(Func<List<string>, IMicroServiceController, T> factory) => Factory = factory;
         public void OnStart(Action<T, List<string>> onStart) => Started = onStart;
@@ -35,7 +37,11 @@ namespace PeterKottas.DotNetCore.WindowsService
         public void OnInstall(Action<T> onInstall) { }
         public void OnUnInstall(Action<T> onUnInstall) { }
         public void OnError(Action<Exception> onError) => Errored = onError;
-        public void Stop() => Stopped?.Invoke(Service);
+        public void Stop()
+        {
+            Stopped?.Invoke(Service);
+            Ended.Set();
+        }
     }
 
     public class HostConfigurator<T> where T : IMicroService
@@ -59,6 +65,12 @@ namespace PeterKottas.DotNetCore.WindowsService
                 var arguments = new List<string>(Environment.GetCommandLineArgs());
                 service.Service = service.Factory(arguments, service);
                 service.Started?.Invoke(service.Service, arguments);
+                Console.CancelKeyPress += (sender, eventArgs) =>
+                {
+                    eventArgs.Cancel = true;
+                    service.Stop();
+                };
+                service.Ended.WaitOne();
                 return 0;
             }
             catch (Exception e)

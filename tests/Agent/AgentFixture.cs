@@ -78,13 +78,13 @@ namespace Tests.Agent
 
         /// <summary>
         /// The agent started again, as after a restart: a new copy of its assembly with fresh
-        /// static state, on the same database and cfg/, serving on another port.
+        /// static state, on the same database (or the one named) and cfg/, serving on another port.
         /// </summary>
-        public static Assembly Restart(int port)
+        public static Assembly Restart(int port, string database = "snmpagent.db")
         {
             var configPath = Path.Combine(Dir, "cfg/config.json");
             var config = File.ReadAllText(configPath);
-            File.WriteAllText(configPath, JObject.Parse(config).With("WebAppPort", port).ToString());
+            File.WriteAllText(configPath, JObject.Parse(config).With("WebAppPort", port).With("DBLocation", database).ToString());
             try
             {
                 var agent = new AssemblyLoadContext("restart-" + port).LoadFromAssemblyPath(Path.Combine(Dir, "SNMPAgent.dll"));

@@ -39,6 +39,13 @@ namespace Tests.Agent
             Assert.Equal("OK", (string)Post("auth/logout", new { token })["SymbCode"]);
             var after = Post("auth/changePassword", new { token, oldPassHash = PassHash, newPassHash = PassHash });
             Assert.NotEqual("OK", (string)after["SymbCode"]);
+
+            // After a restart the session is only in the database: log-out deletes it there.
+            token = Login();
+            Restart(8087);
+            Assert.Equal("OK", (string)Post("auth/logout", new { token }, 8087)["SymbCode"]);
+            after = Post("auth/changePassword", new { token, oldPassHash = PassHash, newPassHash = PassHash }, 8087);
+            Assert.NotEqual("OK", (string)after["SymbCode"]);
         }
 
         [Fact]

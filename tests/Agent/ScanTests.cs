@@ -50,6 +50,8 @@ namespace Tests.Agent
             Assert.Equal(Serial3, (string)found["serial"]);
             Assert.Equal("ECOSYS M2040dn", (string)found["model"]);
             Assert.Equal("kyocera", (string)found["brand"]);
+            // Its device id string has no semicolon after the last entry.
+            Assert.Equal("Kyocera", (string)found["manufacturer"]);
             Assert.True((bool)found["connected"]);
             Assert.False((bool)found["approved"]);
             Assert.True((bool)Device(token, Serial2)["approved"]);

@@ -34,6 +34,12 @@ namespace Tests.Agent
             var toners = devices.GetDeviceInfo(token)["statistics"].First(s => (string)s["serial"] == Serial2)["params"]
                 .First(p => (string)p["name"] == "toners")["values_stat"];
             Assert.All(toners, v => Assert.Contains("toner", (string)v["description"]));
+
+            // A service with no devices yet gives an empty, signed list.
+            File.Delete(Path.Combine(Dir, "empty.db"));
+            var empty = Call(Restart(8088, "empty.db"), "SNMPAgent.DeviceControl.DeviceModule", "GetDeviceInfo", Login(8088));
+            Assert.Empty(empty["devices"]);
+            Assert.NotNull(empty["sign"]);
         }
 
         [Fact]

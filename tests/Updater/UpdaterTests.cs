@@ -169,7 +169,11 @@ namespace Tests.Updater
             while (!UpdateRun.ReadLog(dir).Contains("Start programme.") && DateTime.Now < deadline)
                 Thread.Sleep(500);
             Thread.Sleep(3000);
+            // Each message closes its log file again.
+            var open = Directory.GetFiles($"/proc/{updater.Id}/fd").Select(fd => new FileInfo(fd).LinkTarget)
+                .Where(t => t?.StartsWith(Path.Combine(dir, "log")) == true).ToArray();
             updater.Kill();
+            Assert.Empty(open);
             Assert.Contains("Не получен ответ с сервера", UpdateRun.ReadLog(dir));
             Assert.False(Directory.Exists(Path.Combine(dir, "updates")));
         }

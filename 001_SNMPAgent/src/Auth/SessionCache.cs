@@ -111,7 +111,9 @@ namespace SNMPAgent.Auth
                 throw new ServerException(ClientMsg.GetErrorMsgJson("Invalid Token!", "INVALID_TOKEN"));
             }
 
-            Session session = SessionCache.GetSession(token);
+            // The cleaning timer may have dropped it from the cache since the check; the database
+            // still holds it.
+            Session session = SessionCache.GetSession(token) ?? new DBToken().GetDBSession(token);
             session.Lastactive = DateTime.Now;
 
             return session;

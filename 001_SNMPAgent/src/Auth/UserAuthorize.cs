@@ -92,7 +92,9 @@ namespace SNMPAgent.Auth
 
         public void DeAuthorize(string token)
         {
-            Session session = SessionCache.GetSession(token);
+            // A token kept only in the database (after a restart or the cache purge) is loaded too,
+            // so its row is deleted.
+            Session session = SessionCache.CheckTokenValid(token) ? SessionCache.GetSession(token) : null;
 
             if (session == null)
                 return;

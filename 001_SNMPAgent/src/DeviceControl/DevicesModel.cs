@@ -119,14 +119,15 @@ namespace SNMPAgent.DeviceControl
         }
 
         /// <summary>
-        /// Only approved devices go into the upload payload and its signature.
+        /// Only approved devices go into the upload payload and its signature; with none, "devices"
+        /// is an empty array.
         /// </summary>
         public static Newtonsoft.Json.Linq.JObject GetUploadDevices()
         {
             Newtonsoft.Json.Linq.JObject result = new Newtonsoft.Json.Linq.JObject();
             Newtonsoft.Json.Linq.JArray deviceList = new Newtonsoft.Json.Linq.JArray();
             if (Devices.Values.Count == 0)
-                return result;
+                return new Newtonsoft.Json.Linq.JObject(new Newtonsoft.Json.Linq.JProperty("devices", deviceList));
 
             foreach (var device in Devices.Values.Where((dev) => dev.Approved))
             {

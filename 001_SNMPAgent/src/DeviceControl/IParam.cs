@@ -228,8 +228,8 @@ namespace SNMPAgent.DeviceControl
             string warningSign = configGroup.SignNotifyError;
             string errorSign = configGroup.SignNotifyWarning;
 
-            string errorStr = configGroup.SignNotifyError;
-            string warningStr = configGroup.SignNotifyWarning;
+            string errorStr = configGroup.ValueNotifyError.ToString();
+            string warningStr = configGroup.ValueNotifyWarning.ToString();
 
             double val;
 

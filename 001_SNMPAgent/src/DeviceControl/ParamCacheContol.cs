@@ -2,13 +2,15 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace SNMPAgent.DeviceControl
 {
     /// <summary>
     /// Static cache of latest device readings and pending statistics rows, flushed to the database
-    /// by two timers.
+    /// by two timers. Its methods run one at a time, so no value is added to a cache while it is
+    /// saved and replaced.
     /// </summary>
     static class ParamCacheContol
     {
@@ -51,6 +53,7 @@ namespace SNMPAgent.DeviceControl
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         static void PushValues(object e)
         {
             using (var context = new DeviceEntityModel())
@@ -88,6 +91,7 @@ namespace SNMPAgent.DeviceControl
             ValuesCache = new BlockingCollection<DeviceValue>();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         static void PushStatisticsValues(object e)
         {
             using (var context = new DeviceEntityModel())
@@ -125,6 +129,7 @@ namespace SNMPAgent.DeviceControl
         /// Updates the cached value in place when property name, OID and serial all match.
         /// Otherwise it adds a new entry.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void SetValue(DeviceValue param)
         {
             var cached = ValuesCache.Where(p => p.PropName == param.PropName &&
@@ -142,6 +147,7 @@ namespace SNMPAgent.DeviceControl
         /// Each value is matched on its own OID, under the property name and serial taken from
         /// param.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void SetValues(DeviceValue param, List<DeviceValue> Values)
         {
             foreach (var value in Values)
@@ -167,6 +173,7 @@ namespace SNMPAgent.DeviceControl
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static string GetParam(string Serial, string Name, out string RawValue)
         {
             // Returns the first value for this serial and name. Properties with several OIDs only
@@ -177,6 +184,7 @@ namespace SNMPAgent.DeviceControl
             return checkRecord?.Value;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static List<SNMPValue> GetParams(string Serial, string Name, string OID)
         {
             // The OID test is a substring match, so it picks up every table column under this base
@@ -185,6 +193,7 @@ namespace SNMPAgent.DeviceControl
                                 v.Serial == Serial && v.OID.Contains(OID)).Select(v => new SNMPValue(v.OID, v.Value, v.RawValue)).ToList();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void SetStatisticsValue(DeviceStatisticsValue param)
         {
             ValuesCacheStatistics.TryAdd(param);

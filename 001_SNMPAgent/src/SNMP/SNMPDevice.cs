@@ -487,6 +487,8 @@ namespace SNMPAgent.SNMP
             if (!_approved)
             {
                 watchingParams = false;
+                foreach (var param in DeviceParams.Values)
+                    param.Active = false;
                 DeviceParams = new ConcurrentDictionary<string, IParam>();
                 return;
             }
@@ -498,7 +500,9 @@ namespace SNMPAgent.SNMP
             watchingParams = true;
 
             // Each param is built on its own task and not awaited, so DeviceParams fills in over
-            // time after approval returns.
+            // time after approval returns. A withdrawal meanwhile replaces DeviceParams, and the
+            // late params go into the set they were built for.
+            var deviceParams = DeviceParams;
             var paramList = SNMPConfigControl.GetNonSystemParamList(Brand ?? "default");
             Task task=null;
             var tasks = new List<Task>();
@@ -525,7 +529,7 @@ namespace SNMPAgent.SNMP
 
                         if (newParam!=null)
                         {
-                            DeviceParams.TryAdd(param.Name, newParam);
+                            deviceParams.TryAdd(param.Name, newParam);
                         }
 
                     });
@@ -652,8 +656,8 @@ namespace SNMPAgent.SNMP
             }
 
             // Each match is a "KEY:value;" entry. The key is split at the first colon and the
-            // trailing semicolon is dropped.
-            var lines = ListMatches("(.*?)+:(.*?)+;", str);
+            // trailing semicolon is dropped; a last entry with no semicolon is not matched.
+            var lines = ListMatches("[^:;]*:[^;]*;", str);
 
             foreach (var line in lines)
             {
@@ -661,9 +665,8 @@ namespace SNMPAgent.SNMP
                 var data = line.Substring(line.IndexOf(":") + 1);
                 data = data.Substring(0, data.Length - 1);
 
-                // Add throws on a repeated key, so a device string that repeats a key fails the
-                // whole parse.
-                ret.Add(key, data.Split(","));
+                // A repeated key keeps its first value.
+                ret.TryAdd(key, data.Split(","));
             }
 
             // An empty result becomes null, which callers check alongside the missing-string case.
