@@ -65,7 +65,7 @@ namespace SNMPAgent.DeviceControl
         protected override string ProcessParam()
         {
             var inData = device.GetDeviceParam(configParam);
-            var decoded = DecodeParam(inData, out var error);
+            var decoded = DecodeParam(inData, out _);
             // The raw form is taken before aliases are applied. PostProcess later copies it into
             // RawValue.
             pRawValue = decoded;

@@ -31,7 +31,7 @@ namespace SNMPAgent.DeviceControl
             var values = device.GetDeviceTable(configParam);
             if (values == null)
                 return null;
-            rawValues = values.Select(o => new SNMPValue(o.Id.ToString(), DecodeParam(o.Data, out bool error),"")).ToList();            
+            rawValues = values.Select(o => new SNMPValue(o.Id.ToString(), DecodeParam(o.Data, out _),"")).ToList();            
             var table = GetTable(rawValues);
             ProcessTable(table);
             return table;

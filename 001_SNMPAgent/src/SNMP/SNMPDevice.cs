@@ -560,9 +560,9 @@ namespace SNMPAgent.SNMP
 
         private string ErrorProcess(object sender, string value, int maxValue)
         {
-            var divce = GetNumereticParam(value);
+            var hexDigits = GetNumereticParam(value);
             // The hex digits are written out as a binary string.
-            var status = Convert.ToString(int.Parse(divce, System.Globalization.NumberStyles.HexNumber), 2);
+            var status = Convert.ToString(int.Parse(hexDigits, System.Globalization.NumberStyles.HexNumber), 2);
 
             // Up to 8 bits is treated as one byte: it is left-padded to 8, then right-padded to
             // 16. For "40", 0x40 gives 01000000 followed by eight zeros, so only noPaper is set.
@@ -604,7 +604,7 @@ namespace SNMPAgent.SNMP
             DeviceErrors.inputTrayEmpty = status[13] == '1';
             DeviceErrors.overduePreventMaint = status[14] == '1';
 
-            return divce;
+            return hexDigits;
         }
 
         /// <summary>
