@@ -80,7 +80,7 @@ namespace UpdaterBRARITIA
         {
             try
             {
-                string platformName = GetPlatformName(); ;
+                string platformName = GetPlatformName();
                 ClassLog.Log("Start programme.");
                 DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
                 //удаляем папку с версиями приложений

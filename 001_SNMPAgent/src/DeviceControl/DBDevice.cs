@@ -118,7 +118,7 @@ namespace SNMPAgent.DeviceControl
             string sql = $"SELECT value FROM {TB_VALUES} WHERE prop_name = @prop_name AND serial = @serial";
             var parname = new SQLiteParam("prop_name", propName);
             var parserial = new SQLiteParam("serial", serial);
-            DataTable dt = (DataTable)sqlite.Query2Params(sql, parname, parserial);
+            DataTable dt = sqlite.Query2Params(sql, parname, parserial);
             // Only the first matching row is read. A missing property gives null, not an empty
             // string.
             if (dt.Rows.Count == 0) return null;
@@ -139,7 +139,7 @@ namespace SNMPAgent.DeviceControl
             var parname = new SQLiteParam("prop_name", propName);
             var parserial = new SQLiteParam("serial", serial);
             var parDate = new SQLiteParam("date", date);
-            DataTable dt = (DataTable)sqlite.QueryParams(sql,new DataTableEx(), parname, parserial, parDate);
+            DataTable dt = sqlite.QueryParams(sql,new DataTableEx(), parname, parserial, parDate);
             // An empty result is returned as null, so callers must check for null rather than for
             // zero rows.
             if (dt.Rows.Count == 0)  return null;
@@ -158,7 +158,7 @@ namespace SNMPAgent.DeviceControl
             string sql = $"SELECT * FROM value_statistics WHERE prop_name = @prop_name AND serial = @serial AND date(created) = CURRENT_DATE ORDER BY created asc";
             var parname = new SQLiteParam("prop_name", propName);
             var parserial = new SQLiteParam("serial", serial);            
-            DataTable dt = (DataTable)sqlite.QueryParams(sql, new DataTableEx(), parname, parserial);
+            DataTable dt = sqlite.QueryParams(sql, new DataTableEx(), parname, parserial);
             if (dt.Rows.Count == 0) return null;
             return dt as DataTableEx;
         }
@@ -179,7 +179,7 @@ namespace SNMPAgent.DeviceControl
             var parname = new SQLiteParam("prop_name", propName);
             var parDate1 = new SQLiteParam("date1", date1);
             var parDate2 = new SQLiteParam("date2", date2);
-            DataTable dt = (DataTable)sqlite.QueryParams(sql, new DataTableEx(), parname, parDate1, parDate2);
+            DataTable dt = sqlite.QueryParams(sql, new DataTableEx(), parname, parDate1, parDate2);
             if (dt.Rows.Count == 0) return null;
             return dt as DataTableEx;
         }
@@ -194,7 +194,7 @@ namespace SNMPAgent.DeviceControl
             // An empty or null property name returns the whole history of every device.
             if (string.IsNullOrEmpty(propName)) sql = $"SELECT * FROM value_statistics ORDER BY created DESC";
             var parname = new SQLiteParam("prop_name", propName);
-            DataTable dt = (DataTable)sqlite.QueryParams(sql, new DataTableEx() ,parname);
+            DataTable dt = sqlite.QueryParams(sql, new DataTableEx() ,parname);
             if (dt.Rows.Count == 0) return null;
             return dt as DataTableEx;
         }
@@ -213,7 +213,7 @@ namespace SNMPAgent.DeviceControl
             // The trailing % turns the OID into a prefix match, so every row under a table OID is
             // returned.
             var paroid = new SQLiteParam("oid", oid+"%");
-            DataTable dt = (DataTable)sqlite.Query2Params(sql, parname, parserial, paroid);
+            DataTable dt = sqlite.Query2Params(sql, parname, parserial, paroid);
             if (dt.Rows.Count == 0) return null;
             return dt ;
         }
@@ -223,7 +223,7 @@ namespace SNMPAgent.DeviceControl
         public DataTable GetDeviceList()
         {
             string sql = $"SELECT * FROM devices";
-            DataTable dt = (DataTable)sqlite.Query2Params(sql);
+            DataTable dt = sqlite.Query2Params(sql);
             if (dt.Rows.Count == 0) return null;
             return dt;
         }
@@ -231,7 +231,7 @@ namespace SNMPAgent.DeviceControl
         {
             string sql = $"SELECT * FROM devices WHERE serial = @serial";
             // A null serial is queried as an empty string.
-            DataTable dt = (DataTable)sqlite.Query2Params(sql, new SQLiteParam("serial", serial ?? ""));
+            DataTable dt = sqlite.Query2Params(sql, new SQLiteParam("serial", serial ?? ""));
             if (dt.Rows.Count == 0) return null;
             return dt;
         }
@@ -260,7 +260,7 @@ namespace SNMPAgent.DeviceControl
         {
             // Newest replacement first.
             string sql = $"SELECT * FROM replacements WHERE serial = @serial ORDER BY date DESC";
-            DataTable dt = (DataTable)sqlite.QueryParams(sql , new DataTableEx(), new SQLiteParam("serial", serial ?? ""));
+            DataTable dt = sqlite.QueryParams(sql , new DataTableEx(), new SQLiteParam("serial", serial ?? ""));
             if (dt.Rows.Count == 0) return null;
             return dt as DataTableEx;
         }

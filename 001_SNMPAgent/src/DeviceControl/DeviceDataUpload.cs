@@ -47,7 +47,7 @@ namespace SNMPAgent.DeviceControl
                 return;
 
             // Hours to milliseconds, e.g. 0.5 h gives 0.5 * 3600 * 1000 = 1,800,000 ms.
-            UploadTimer = new Timer((double)(hours * 3600 * 1000));
+            UploadTimer = new Timer(hours * 3600 * 1000);
             UploadTimer.Elapsed += UploadTimer_Elapsed;
             UploadTimer.AutoReset = true;
             UploadTimer.Enabled = true;

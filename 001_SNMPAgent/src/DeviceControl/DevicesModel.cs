@@ -108,7 +108,7 @@ namespace SNMPAgent.DeviceControl
             if (Devices.Values.Count == 0)
                 return result;
 
-            foreach (var device in Devices.Values.Select((dev) => dev))
+            foreach (var device in Devices.Values)
             {
                 var deviceData = GetExtendedDeviceData(device);
                 deviceList.Add(deviceData);

@@ -99,7 +99,7 @@ namespace SNMPAgent.DeviceControl
         int GetMultiplier(string cfgUnits)
         {
             foreach (var u in LogUnits.Values)
-                if ((StringEnum)u == cfgUnits)
+                if (u == cfgUnits)
                     return u.IntValue;
             return 0;
         }

@@ -34,7 +34,7 @@ namespace SNMPAgent.NetworkScan
             }
 
 
-            var ips = jIpList.ToObject<List<ScanItem>>(); ;
+            var ips = jIpList.ToObject<List<ScanItem>>();
 
             // Unapproved devices from the previous scan are dropped before the new scan begins, so
             // scan results show only this run.

@@ -374,7 +374,7 @@ namespace SNMPAgent.SNMP
             try
             {
                 var oid = new ObjectIdentifier(OID);
-                IList<Variable> result = new List<Variable>();
+                var result = new List<Variable>();
                 if (Version == VersionCode.V1)
                 {
                     // V1 has no bulk request, so the walk steps one GetNext at a time while the
@@ -385,12 +385,12 @@ namespace SNMPAgent.SNMP
                 if (Version == VersionCode.V2)
                 {
                     // Asks for up to 10 entries per request, with an empty context name.
-                    Messenger.BulkWalk(Version, receiver, new OctetString(CommunityString), new OctetString(String.IsNullOrWhiteSpace(string.Empty) ? string.Empty : string.Empty), oid, result, Timeout, 10, WalkMode.WithinSubtree, null, null);
+                    Messenger.BulkWalk(Version, receiver, new OctetString(CommunityString), new OctetString(string.Empty), oid, result, Timeout, 10, WalkMode.WithinSubtree, null, null);
 
                 }
                 // For versions other than V1 and V2 nothing is sent, and an empty list is
                 // returned.
-                return result as List<Variable>;
+                return result;
 
             }
             catch (SnmpException e)

@@ -331,7 +331,7 @@ namespace SNMPAgent.SNMP
             
             var alternatives = paramConfig.OIDS;
 
-            var ret = snmp.GetDeviceParam(paramConfig.OID); ;
+            var ret = snmp.GetDeviceParam(paramConfig.OID);
             if (ret == null)
             {
                 if (alternatives!=null && alternatives.Count>0)
