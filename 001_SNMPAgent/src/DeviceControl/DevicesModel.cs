@@ -126,9 +126,6 @@ namespace SNMPAgent.DeviceControl
         {
             Newtonsoft.Json.Linq.JObject result = new Newtonsoft.Json.Linq.JObject();
             Newtonsoft.Json.Linq.JArray deviceList = new Newtonsoft.Json.Linq.JArray();
-            if (Devices.Values.Count == 0)
-                return new Newtonsoft.Json.Linq.JObject(new Newtonsoft.Json.Linq.JProperty("devices", deviceList));
-
             foreach (var device in Devices.Values.Where((dev) => dev.Approved))
             {
                 var deviceData = GetExtendedDeviceData(device);
